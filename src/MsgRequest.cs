@@ -1,0 +1,148 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
+using TorlaRel;
+
+
+namespace JalmeTia
+{
+    /// <summary>
+    /// Call request view over the native header. ObjectId and MethodId read and write the native
+    /// fields in place.
+    /// </summary>
+    public class MsgCallRequest : MsgHeader, IDisposable
+    {
+        private void DisposeInternal()
+        {
+            ReleaseUnManagedResources();
+        }
+
+
+        unsafe public uint ObjectId
+        {
+            get
+            {
+                return mMsgHeaderPtr->rq_unknown1;
+            }
+            set
+            {
+                mMsgHeaderPtr->rq_unknown1 = value;
+            }
+        }
+
+        /// <summary>
+        /// Read-only. The getter returns a new 16-byte copy each time, so changing the array does
+        /// not change the header.
+        /// </summary>
+        unsafe public byte[] ObjectUuid
+        {
+            get
+            {
+                byte[] uuid = new byte[16];
+                IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rq_unknown2);
+                Marshal.Copy(destPtr, uuid, 0, 16);
+                return uuid;
+            }
+        }
+
+        unsafe public uint MethodId
+        {
+            get
+            {
+                return mMsgHeaderPtr->rq_methodId;
+            }
+            set
+            {
+                mMsgHeaderPtr->rq_methodId = value;
+            }
+        }
+
+        /// <summary>
+        /// Deletes the header and nulls the field. No property may be used after this.
+        /// </summary>
+        unsafe private void ReleaseUnManagedResources()
+        {
+            Module1.delete(mMsgHeaderPtr);
+            mMsgHeaderPtr = null;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            // Both branches release the same way, so explicit disposal and the other path behave
+            // alike.
+            if (A_0)
+            {
+                this.ReleaseUnManagedResources();
+            }
+            else
+            {
+                this.ReleaseUnManagedResources();
+            }
+        }
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    /// <summary>
+    /// Call request that also carries the call counter field.
+    /// </summary>
+    public class MsgCallRequest2 : MsgCallRequest
+    {
+        private void DisposeInternal()
+        {
+            ReleaseUnManagedResources();
+        }
+
+        unsafe public uint CallCtr
+        {
+            get
+            {
+                return mMsgHeaderPtr->rq_callCtr;
+            }
+            set
+            {
+                mMsgHeaderPtr->rq_callCtr = value;
+            }
+        }
+
+        unsafe private void ReleaseUnManagedResources()
+        {
+            Module1.delete(mMsgHeaderPtr);
+            mMsgHeaderPtr = null;
+        }
+
+        /// <summary>
+        /// The finally makes base.Dispose run even if this class's release throws.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                try
+                {
+                    this.ReleaseUnManagedResources();
+                }
+                finally
+                {
+                    base.Dispose(A_0);
+                }
+            }
+            else
+            {
+                try
+                {
+                    this.ReleaseUnManagedResources();
+                }
+                finally
+                {
+                    base.Dispose(A_0);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,418 @@
+using System;
+using System.Runtime.InteropServices;
+using msclr.interop;
+
+namespace JalmeTia
+{
+public partial class Blob:IDisposable
+{
+    System.Runtime.InteropServices.GCHandle mExternalBufferHandle;
+    unsafe VectorLightRPC2.Blob* mBlobNativePtr;
+    /// <summary>
+    /// A null mBlobNativePtr means the blob is backed by this caller-supplied array. The size,
+    /// capacity, address and data then all come from the array.
+    /// </summary>
+    public unsafe Blob(System.Byte[] buffer)
+    {
+        mBlobNativePtr = null;
+        // Pinning stops the GC from moving the array, so the address from Peek stays usable by
+        // native code while the handle is allocated.
+        mExternalBufferHandle = GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+    }
+     
+    private void _Dispose()
+    {
+        // GCHandle.Free throws on a handle that is not allocated, so the check lets _Dispose run
+        // without that.
+        if(mExternalBufferHandle.IsAllocated)
+            mExternalBufferHandle.Free();
+        _Delete_this();
+    }
+
+    /// <summary>
+    /// In native mode, DataSize (bytes in use) can be smaller than DataCapacity. For an
+    /// array-backed blob both report the array length, so a 64-byte array gives 64 and 64.
+    /// </summary>
+    public unsafe System.UInt32 GetSize()
+    {
+        var mThis = mBlobNativePtr;
+        if(mThis != null)
+            return (uint)mThis->DataSize;
+        else
+            return (uint)((byte[])mExternalBufferHandle.Target).Length;
+    }
+     
+    public unsafe System.UInt32 GetCapacity()
+    {
+        var mThis = mBlobNativePtr;
+        if(mThis != null)
+            return (uint)mThis->DataCapacity;
+        else
+            return (uint)((byte[])mExternalBufferHandle.Target).Length;
+    }
+     
+    public unsafe System.IntPtr Peek()
+    {
+        var mThis = mBlobNativePtr;
+        if(mThis != null){
+            System.IntPtr ptr = new IntPtr(mThis->DataPtr);
+            return ptr;
+        }else{
+            return mExternalBufferHandle.AddrOfPinnedObject();
+        }
+    }
+     
+
+    public unsafe byte[] PeekData()
+    {
+        byte[] result;
+        // Native data is copied into a new array. An array-backed blob returns the caller's own
+        // array, so writing to the result changes the blob.
+        if(mBlobNativePtr != null)
+        {
+            result = new byte[(int)GetSize()];
+            // The result array is pinned only for the copy and released right after it.
+            System.Runtime.InteropServices.GCHandle buffer = GCHandle.Alloc(result, System.Runtime.InteropServices.GCHandleType.Pinned);
+            var bufPtr = buffer.AddrOfPinnedObject();
+            CopyTo(bufPtr, GetSize());
+            buffer.Free();
+        }else{
+            result = (byte[]) mExternalBufferHandle.Target;
+        }
+        return result;
+    }
+     
+    private unsafe void _Delete_this()
+    {
+        VectorLightRPC2.Blob* mThis = mBlobNativePtr;
+
+        // The null check and the reset below make repeated calls, and calls on array-backed blobs,
+        // do nothing.
+        if(mThis != null)
+        {
+            // _Destroy must run while the native object is still intact, so it comes before
+            // Module1.delete.
+            mThis->_Destroy();
+            Module1.delete((void*)mThis);
+        }
+        mBlobNativePtr = null;
+    }
+    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+    protected virtual void Dispose(bool disposing)
+    {
+        if(disposing){
+            _Dispose();
+        }else{
+            try{
+                _Delete_this();
+            }finally{
+            }
+        }
+    }
+     
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+     
+}
+    /* class Blob */
+          public class ProtocolEngine:IDisposable
+          {
+              private unsafe VectorLightRPC2.ProtocolEngine* mProtocolEngineNativePtr;
+               protected unsafe ProtocolEngine()//This constructor you should use within the implementation only
+               {
+                   this.mProtocolEngineNativePtr = null;
+               }
+               
+               /// <summary>
+               /// Wraps a native engine owned elsewhere. Both dispose paths are empty, so this
+               /// class never releases the pointer.
+               /// </summary>
+               public unsafe ProtocolEngine(IntPtr nativePtr)
+               {
+                   mProtocolEngineNativePtr = (VectorLightRPC2.ProtocolEngine*)nativePtr.ToPointer();
+               }
+                
+               private void _Dispose()
+               {
+                  
+               }
+
+               public unsafe UInt32 GetMsgCallRequestSize()
+               {
+                   return Module1.lg(mProtocolEngineNativePtr);
+               }
+
+               private void _Delete_this()
+               {
+                        
+               }
+          
+               [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+               protected virtual void Dispose(bool disposing)
+               {
+                   if(disposing){
+                       _Dispose();
+                   }else{
+                       try{
+                           _Delete_this();
+                       }finally{
+                       }
+                   }
+               }
+               
+               public void Dispose()
+               {
+                   Dispose(true);
+                   GC.SuppressFinalize(this);
+               }
+              
+         } 
+        /// <summary>
+        /// Base for server-side objects. Subclasses supply CallMethod, Type, Object and Delete, and
+        /// NativePtr exposes the native bridge created in the constructor.
+        /// </summary>
+        public abstract class ObjectAdapter :IDisposable
+        {
+            unsafe AdapterBridge* mObjectAdapterNativePtr;
+          
+            //The real member methods you should implement in subclasses
+               public abstract int CallMethod(uint methodID, Buffer request, Buffer reply, ProtocolEngine protocolEngine);
+               public abstract void Type(out string typeName, out int majorVersion, out int minorVersion);
+               public abstract IntPtr Object();
+               public abstract void Delete();
+               
+               public unsafe ObjectAdapter()
+               {
+                   AdapterBridge* ptr = (AdapterBridge*)Module1.@new(12u);
+                   AdapterBridge* result;
+                   // The flag turns true only after Module1.hv returns. If that call throws, it
+                   // stays false and the finally block hands ptr to Module1.delete, so the
+                   // allocation is not left behind.
+                   bool bDeleteOnException = false;
+
+                   try
+                   {
+                       if (ptr != null)
+                       {
+                           result = Module1.hv(ptr, this);
+                           bDeleteOnException = true;
+                       }
+                       else
+                       {
+                           // The allocation came back null, so there is nothing to bind and
+                           // nothing to release.
+                           result = null;
+                           bDeleteOnException = true;
+                       }
+                   }
+                   finally
+                   {
+                       if (!bDeleteOnException)
+                           Module1.delete((void*)ptr);
+
+                   }
+                   mObjectAdapterNativePtr = result;
+               }
+            
+               /// <summary>
+               /// After either dispose path, NativePtr returns IntPtr.Zero.
+               /// </summary>
+               private unsafe void _Cleanup()
+               {
+                   mObjectAdapterNativePtr = null;
+               }
+                
+               public unsafe IntPtr NativePtr
+               {
+
+                   get
+                   {
+                       IntPtr ptr = new IntPtr(mObjectAdapterNativePtr);
+                       return ptr;
+                   }
+               }
+               
+              
+               private unsafe void _Delete_this()
+               {
+                   mObjectAdapterNativePtr = null;
+               }
+          
+               [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+               protected virtual void Dispose(bool disposing)
+               {
+                   if(disposing){
+                       _Cleanup();
+                   }else{
+                       try{
+                           _Delete_this();
+                       }finally{
+                       }
+                   }
+               }
+               
+               public void Dispose()
+               {
+                   Dispose(true);
+                   GC.SuppressFinalize(this);
+               }
+            
+         } 
+          /// <summary>
+          /// Name and type are kept as unmanaged ANSI copies that the native record points to
+          /// through Name.cstr and Type.cstr. Each copy is freed only when it is replaced or on
+          /// Dispose.
+          /// </summary>
+          public class LookupInfo:IDisposable
+          {
+                unsafe VectorLightRPC2.LookupInfo* mLookupInfoNativePtr;
+
+                IntPtr hName;
+                IntPtr hType;
+              
+                private void _Dispose()
+                {
+                    if(hName != IntPtr.Zero)
+                        Marshal.FreeHGlobal(hName);
+                    
+                    if(hType != IntPtr.Zero)
+                        Marshal.FreeHGlobal(hType);
+                   
+                    _Delete_this();
+                }
+              
+               public  unsafe string ObjectName
+               {
+                   set
+                   {
+                       // Each set frees the previous copy, so only the latest string stays
+                       // allocated.
+                       if(hName != IntPtr.Zero)
+                           Marshal.FreeHGlobal(hName);
+
+                       // The string is stored in the system ANSI code page, so characters that
+                       // page cannot represent do not come back unchanged. A null value stores a
+                       // null pointer.
+                       hName = Marshal.StringToHGlobalAnsi(value);
+                       mLookupInfoNativePtr->Name.cstr = (byte *) hName;
+                   }
+                   get
+                   {
+                       byte * bytePointer = mLookupInfoNativePtr->Name.cstr ;
+                       // Reads bytes up to the terminating zero. A null pointer gives an empty
+                       // string.
+                       return new String((sbyte*)bytePointer);
+                   }
+               }
+                
+               public unsafe string ObjectType
+               {
+                   set
+                   {
+                       if(hType != IntPtr.Zero)
+                           Marshal.FreeHGlobal(hType);
+
+                       hType = Marshal.StringToHGlobalAnsi(value);
+                       mLookupInfoNativePtr->Type.cstr = (byte *) hType;
+                   }
+                   get
+                   {
+                       byte * bytePointer = mLookupInfoNativePtr->Type.cstr ;
+                       return new String((sbyte*)bytePointer);
+                   }
+               }
+
+               public unsafe int TypeMajorVersion
+               {
+                   get
+                   {
+                       return mLookupInfoNativePtr->TypeMajorVersion;
+                   }
+                   
+                   set
+                   {
+                        mLookupInfoNativePtr->TypeMajorVersion = value;
+                   }
+               }
+               
+               public unsafe int TypeMinorVersion
+               {
+                   get
+                   {
+                       return mLookupInfoNativePtr->TypeMinorVersion;
+                   }
+                   
+                   set
+                   {
+                        mLookupInfoNativePtr->TypeMinorVersion = value;
+                   }
+               }
+
+               public unsafe UInt32 ObjectId
+               {
+                    get
+                    {
+                        // The native field is a signed int, and the casts keep the bits. For
+                        // example, 0x80000000 is stored as -2147483648 and read back as
+                        // 2147483648.
+                        return (UInt32) mLookupInfoNativePtr->Id;
+                    }
+                    set
+                    {
+                        mLookupInfoNativePtr->Id = (int)value;
+                    }
+               }
+                
+               public unsafe byte[] ObjectUuid
+               {
+                   get
+                   {
+                       byte[] result = new byte[16];
+                       // Copies 16 bytes starting at byte offset 20 of the native record. Each
+                       // call returns a fresh array, so changing it does not alter the record.
+                       Marshal.Copy(new IntPtr((byte*)mLookupInfoNativePtr + 20), result,0, 16);
+                       return result;
+                   }
+               }
+                
+               public unsafe IntPtr NativePtr
+               {
+                    get
+                    {
+                        IntPtr ptr = new IntPtr(mLookupInfoNativePtr);
+                        return ptr;
+                    }
+               }
+
+                private unsafe void _Delete_this()
+                {
+                    Module1.delete((void*)mLookupInfoNativePtr);
+                    // Clearing the pointer makes NativePtr return IntPtr.Zero after disposal.
+                    mLookupInfoNativePtr = null;
+                }
+
+                [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+                protected virtual void Dispose(bool disposing)
+                {
+                    if(disposing){
+                        _Dispose();
+                    }else{
+                        try{
+                            _Delete_this();
+                        }finally{
+                        }
+                    }
+                }
+             
+                public void Dispose()
+                {
+                    Dispose(true);
+                    GC.SuppressFinalize(this);
+                }
+          
+        
+         } 
+}

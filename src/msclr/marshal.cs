@@ -1,0 +1,130 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using msclr.interop;
+
+namespace msclr
+{
+    namespace interop
+    {
+        internal class context_node_base
+        {
+            public static bool _Needs_Context = true;
+        }
+
+        /// <summary>
+        /// Disposing runs Dispose on each entry of _clean_up_list in the order they were added.
+        /// Entries that are not IDisposable are skipped.
+        /// </summary>
+        internal class marshal_context : IDisposable{
+            internal readonly LinkedList<object> _clean_up_list = new LinkedList<object>();
+
+            void _Dispose()
+            {
+                foreach (object o in _clean_up_list)
+                {
+                    IDisposable disp = o as IDisposable;
+                    if(disp != null)
+                        disp.Dispose();
+                }
+            }
+
+            protected virtual void Dispose(bool disposing)
+            {
+                if(disposing){
+                    _Dispose();
+                }
+            }
+             
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+        }
+
+        internal class NativeBufferOwner : context_node_base, IDisposable
+        {
+            unsafe sbyte* _ptr;
+
+            unsafe private void _Uninitialize()
+            {
+                Module1.kl((void*)_ptr);
+            }
+
+            unsafe private void _Release()
+            {
+                Module1.kl((void*)_ptr);
+            }
+            [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+            protected virtual void Dispose(bool disposing)
+            {
+                if(disposing){
+                    _Release();
+                }else{
+                    try{
+                        _Uninitialize();
+                    }finally{
+                    }
+                }
+            }
+             
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+
+        }
+
+        internal class UnicodeStringMarshaler : context_node_base, IDisposable
+        {
+            IntPtr _ip;
+            /// <summary>
+            /// Writes the address of an unmanaged UTF-16 copy of _from_object into *_to_object.
+            /// That address stays valid only until this object is disposed. A null string yields
+            /// IntPtr.Zero, so *_to_object becomes null.
+            /// </summary>
+            unsafe public UnicodeStringMarshaler(char** _to_object, string _from_object)
+            {
+                IntPtr _iptr = Marshal.StringToHGlobalUni(_from_object);
+                this._ip = _iptr;
+                *_to_object = (char*)_ip;
+            }
+            private void _Uninitialize()
+            {
+                _Release();
+            }
+             
+            void _Release()
+            {
+             // Zero means a null string was marshaled and nothing was allocated, so there is
+             // nothing to free.
+             if(_ip != IntPtr.Zero) {
+              Marshal.FreeHGlobal(_ip);
+             }
+
+            }
+             
+            [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+            protected virtual void Dispose(bool disposing)
+            {
+                if(disposing){
+                    _Release();
+                }else{
+                    try{
+                        _Release();
+                    }finally{
+                    }
+                }
+            }
+             
+            public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+        }
+    }
+    
+}
