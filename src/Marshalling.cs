@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
+using msclr.interop;
 
 namespace JalmeTia
 {
@@ -1051,6 +1052,56 @@ namespace JalmeTia
                     }
                 }
             }
+
+            /// <summary>
+            /// A 4-byte count of bytes, then the string's native ANSI bytes, with no terminator.
+            /// </summary>
+            public static UInt32 Size(string type)
+            {
+                using (marshal_context context = new marshal_context())
+                {
+                    return (uint)ToNative(context, type).Length + 4;
+                }
+            }
+
+            public static void Marshal(ref IntPtr pos, string x)
+            {
+                unsafe
+                {
+                    using (marshal_context context = new marshal_context())
+                    {
+                        ReadOnlySpan<byte> s = ToNative(context, x);
+                        Marshalling.UIntMarshaller.Marshal(ref pos, (uint)s.Length);
+
+                        byte* p = (byte*) pos;
+                        s.CopyTo(new Span<byte>(p, s.Length));
+                        pos = new IntPtr(p + s.Length);
+                    }
+                }
+            }
+
+            public static void Demarshal(ref IntPtr pos, out string x)
+            {
+                uint len;
+                Marshalling.UIntMarshaller.Demarshal(ref pos, out len);
+
+                unsafe
+                {
+                    byte* p = (byte*) pos;
+                    x = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pos, (int)len);
+                    pos = new IntPtr(p + len);
+                }
+            }
+
+            /// <summary>
+            /// The native ANSI copy of x, which lives until the context is disposed.
+            /// </summary>
+            static unsafe ReadOnlySpan<byte> ToNative(marshal_context context, string x)
+            {
+                sbyte* s;
+                context._clean_up_list.AddLast(new NativeBufferOwner(&s, x));
+                return MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)s);
+            }
         }
 
 		public partial class WStringMarshaller
@@ -1137,6 +1188,56 @@ namespace JalmeTia
                         x.Add(s);
                     }
                 }
+            }
+
+            /// <summary>
+            /// A 4-byte count of characters, then the string in UTF-16, with no terminator.
+            /// </summary>
+            public static UInt32 Size(string type)
+            {
+                using (marshal_context context = new marshal_context())
+                {
+                    return (uint)ToNative(context, type).Length * 2 + 4;
+                }
+            }
+
+            public static void Marshal(ref IntPtr pos, string x)
+            {
+                unsafe
+                {
+                    using (marshal_context context = new marshal_context())
+                    {
+                        ReadOnlySpan<char> s = ToNative(context, x);
+                        Marshalling.UIntMarshaller.Marshal(ref pos, (uint)s.Length);
+
+                        byte* p = (byte*) pos;
+                        s.CopyTo(new Span<char>(p, s.Length));
+                        pos = new IntPtr(p + s.Length * 2);
+                    }
+                }
+            }
+
+            public static void Demarshal(ref IntPtr pos, out string x)
+            {
+                uint len;
+                Marshalling.UIntMarshaller.Demarshal(ref pos, out len);
+
+                unsafe
+                {
+                    char* p = (char*) pos;
+                    x = new string(p, 0, (int)len);
+                    pos = new IntPtr(p + len);
+                }
+            }
+
+            /// <summary>
+            /// The native UTF-16 copy of x, which lives until the context is disposed.
+            /// </summary>
+            static unsafe ReadOnlySpan<char> ToNative(marshal_context context, string x)
+            {
+                char* s;
+                context._clean_up_list.AddLast(new UnicodeStringMarshaler(&s, x));
+                return MemoryMarshal.CreateReadOnlySpanFromNullTerminated(s);
             }
         }
 

@@ -43,8 +43,14 @@ namespace JalmeTia
 			}
 		}
 
-        public MsgHeader()
+        /// <summary>
+        /// Creates the zeroed native header that the view reads and writes; the subclass's
+        /// Dispose deletes it.
+        /// </summary>
+        unsafe public MsgHeader()
         {
+            mMsgHeaderPtr = (TorlaRel.MsgHeader*)Module1.@new((uint)sizeof(TorlaRel.MsgHeader));
+            *mMsgHeaderPtr = default(TorlaRel.MsgHeader);
         }
     }
 }

@@ -31,8 +31,8 @@ namespace JalmeTia
         }
 
         /// <summary>
-        /// Read-only. The getter returns a new 16-byte copy each time, so changing the array does
-        /// not change the header.
+        /// The getter returns a new 16-byte copy each time, so changing the array does not change
+        /// the header; the setter copies the first 16 bytes of the array into the header.
         /// </summary>
         unsafe public byte[] ObjectUuid
         {
@@ -42,6 +42,10 @@ namespace JalmeTia
                 IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rq_unknown2);
                 Marshal.Copy(destPtr, uuid, 0, 16);
                 return uuid;
+            }
+            set
+            {
+                Marshal.Copy(value, 0, new IntPtr(&mMsgHeaderPtr->rq_unknown2), 16);
             }
         }
 

@@ -19,6 +19,30 @@ public partial class Blob:IDisposable
         // native code while the handle is allocated.
         mExternalBufferHandle = GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
     }
+
+    /// <summary>
+    /// A native-backed blob with room for capacity bytes and no data yet.
+    /// </summary>
+    public unsafe Blob(System.UInt32 capacity)
+    {
+        mBlobNativePtr = (VectorLightRPC2.Blob*)Module1.@new((uint)sizeof(VectorLightRPC2.Blob));
+        *mBlobNativePtr = new VectorLightRPC2.Blob(capacity);
+    }
+
+    /// <summary>
+    /// Copies count bytes from source into the blob; a native-backed blob's size becomes count.
+    /// </summary>
+    public unsafe void FillFrom(System.IntPtr source, System.UInt32 count)
+    {
+        System.Buffer.MemoryCopy((void*)source, (void*)Peek(), count, count);
+        if(mBlobNativePtr != null)
+            mBlobNativePtr->DataSize = count;
+    }
+
+    public unsafe void CopyTo(System.IntPtr destination, System.UInt32 count)
+    {
+        System.Buffer.MemoryCopy((void*)Peek(), (void*)destination, count, count);
+    }
      
     private void _Dispose()
     {
@@ -272,6 +296,15 @@ public partial class Blob:IDisposable
 
                 IntPtr hName;
                 IntPtr hType;
+
+                /// <summary>
+                /// Creates the zeroed native record; Dispose deletes it.
+                /// </summary>
+                public unsafe LookupInfo()
+                {
+                    mLookupInfoNativePtr = (VectorLightRPC2.LookupInfo*)Module1.@new((uint)sizeof(VectorLightRPC2.LookupInfo));
+                    *mLookupInfoNativePtr = default(VectorLightRPC2.LookupInfo);
+                }
               
                 private void _Dispose()
                 {

@@ -47,6 +47,23 @@ namespace msclr
         {
             unsafe sbyte* _ptr;
 
+            /// <summary>
+            /// Writes the address of a native ANSI copy of _from_object, with its terminating
+            /// zero, into *_to_object. The copy comes from Module1.@new, so Module1.kl frees it on
+            /// disposal. A null string yields a null pointer.
+            /// </summary>
+            unsafe public NativeBufferOwner(sbyte** _to_object, string _from_object)
+            {
+                IntPtr ansi = Marshal.StringToHGlobalAnsi(_from_object);
+                if(ansi != IntPtr.Zero) {
+                    uint cb = (uint)MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)ansi).Length + 1;
+                    _ptr = (sbyte*)Module1.@new(cb);
+                    Buffer.MemoryCopy((void*)ansi, _ptr, cb, cb);
+                    Marshal.FreeHGlobal(ansi);
+                }
+                *_to_object = _ptr;
+            }
+
             unsafe private void _Uninitialize()
             {
                 Module1.kl((void*)_ptr);
