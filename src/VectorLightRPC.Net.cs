@@ -310,9 +310,11 @@ public partial class Blob:IDisposable
                 {
                     if(hName != IntPtr.Zero)
                         Marshal.FreeHGlobal(hName);
+                    hName = IntPtr.Zero;
                     
                     if(hType != IntPtr.Zero)
                         Marshal.FreeHGlobal(hType);
+                    hType = IntPtr.Zero;
                    
                     _Delete_this();
                 }

@@ -98,6 +98,7 @@ namespace JalmeTia.Tests
             Assert.Equal(uuid, info.ObjectUuid);
             info.Dispose();
             Assert.Equal(IntPtr.Zero, info.NativePtr);
+            info.Dispose();
         }
     }
 }
