@@ -22,11 +22,11 @@ namespace JalmeTia
         {
             get
             {
-                return mMsgHeaderPtr->rq_unknown1;
+                return mMsgHeaderPtr->rq_objectId;
             }
             set
             {
-                mMsgHeaderPtr->rq_unknown1 = value;
+                mMsgHeaderPtr->rq_objectId = value;
             }
         }
 
@@ -39,13 +39,13 @@ namespace JalmeTia
             get
             {
                 byte[] uuid = new byte[16];
-                IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rq_unknown2);
+                IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rq_objectUuid);
                 Marshal.Copy(destPtr, uuid, 0, 16);
                 return uuid;
             }
             set
             {
-                Marshal.Copy(value, 0, new IntPtr(&mMsgHeaderPtr->rq_unknown2), 16);
+                Marshal.Copy(value, 0, new IntPtr(&mMsgHeaderPtr->rq_objectUuid), 16);
             }
         }
 

@@ -19,8 +19,8 @@ namespace TorlaRel
     {
         public uint tag;
         public uint size;
-        public uint rq_unknown1;
-        public Guid rq_unknown2;
+        public uint rq_objectId;
+        public Guid rq_objectUuid;
         public uint rq_methodId;
         public uint rq_callCtr;
         public int rep_returnCode;
