@@ -1,7 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
-using System.Reflection.Emit;
 
 namespace JalmeTia
 {
@@ -89,11 +86,10 @@ namespace JalmeTia
             }
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             // Both branches end in ReleaseUnManagedResources.
-            if (A_0)
+            if (disposing)
             {
                 DisposeInternal();
             }

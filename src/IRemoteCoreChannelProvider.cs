@@ -1,5 +1,3 @@
-using VectorLightRPC2;
-
 namespace JalmeTia
 {
 	public interface IRemoteCoreChannelProvider

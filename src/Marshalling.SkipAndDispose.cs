@@ -1,7 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.CompilerServices;
 
 namespace JalmeTia
 {
@@ -20,8 +17,7 @@ namespace JalmeTia
 
 		#region IDisposable Members
 
-		[HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 

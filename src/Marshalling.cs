@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using msclr.interop;
 
 namespace JalmeTia
@@ -824,7 +823,7 @@ namespace JalmeTia
                 }
             }
 
-            public static void Marshal(ref IntPtr pos, [MarshalAs(UnmanagedType.U1)] bool x)
+            public static void Marshal(ref IntPtr pos, bool x)
             {
                 unsafe
                 {

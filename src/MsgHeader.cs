@@ -1,5 +1,3 @@
-using TorlaRel;
-
 namespace JalmeTia
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
-using TorlaRel;
 
 
 namespace JalmeTia
@@ -70,12 +68,11 @@ namespace JalmeTia
             mMsgHeaderPtr = null;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             // Both branches release the same way, so explicit disposal and the other path behave
             // alike.
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseUnManagedResources();
             }
@@ -122,10 +119,9 @@ namespace JalmeTia
         /// <summary>
         /// The finally makes base.Dispose run even if this class's release throws.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
@@ -133,7 +129,7 @@ namespace JalmeTia
                 }
                 finally
                 {
-                    base.Dispose(A_0);
+                    base.Dispose(disposing);
                 }
             }
             else
@@ -144,7 +140,7 @@ namespace JalmeTia
                 }
                 finally
                 {
-                    base.Dispose(A_0);
+                    base.Dispose(disposing);
                 }
             }
         }

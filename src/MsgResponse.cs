@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
-using TorlaRel;
 
 namespace JalmeTia
 {
@@ -37,11 +35,10 @@ namespace JalmeTia
             mMsgHeaderPtr = null;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             // Both branches release the same way.
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseUnManagedResources();
             }
@@ -103,10 +100,9 @@ namespace JalmeTia
             mMsgHeaderPtr = null;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseUnManagedResources();
             }
@@ -209,10 +205,9 @@ namespace JalmeTia
             mMsgHeaderPtr = null;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.ReleaseUnManagedResources();
             }

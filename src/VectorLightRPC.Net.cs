@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using msclr.interop;
 
 namespace JalmeTia
 {
@@ -121,7 +120,6 @@ public partial class Blob:IDisposable
         }
         mBlobNativePtr = null;
     }
-    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
     protected virtual void Dispose(bool disposing)
     {
         if(disposing){
@@ -174,7 +172,6 @@ public partial class Blob:IDisposable
                         
                }
           
-               [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
                protected virtual void Dispose(bool disposing)
                {
                    if(disposing){
@@ -265,7 +262,6 @@ public partial class Blob:IDisposable
                    mObjectAdapterNativePtr = null;
                }
           
-               [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
                protected virtual void Dispose(bool disposing)
                {
                    if(disposing){
@@ -429,7 +425,6 @@ public partial class Blob:IDisposable
                     mLookupInfoNativePtr = null;
                 }
 
-                [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
                 protected virtual void Dispose(bool disposing)
                 {
                     if(disposing){

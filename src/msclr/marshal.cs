@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using msclr.interop;
 
 namespace msclr
 {
@@ -73,7 +72,6 @@ namespace msclr
             {
                 Module1.kl((void*)_ptr);
             }
-            [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
             protected virtual void Dispose(bool disposing)
             {
                 if(disposing){
@@ -123,7 +121,6 @@ namespace msclr
 
             }
              
-            [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
             protected virtual void Dispose(bool disposing)
             {
                 if(disposing){
