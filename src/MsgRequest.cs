@@ -70,16 +70,7 @@ namespace JalmeTia
 
         protected virtual void Dispose(bool disposing)
         {
-            // Both branches release the same way, so explicit disposal and the other path behave
-            // alike.
-            if (disposing)
-            {
-                this.ReleaseUnManagedResources();
-            }
-            else
-            {
-                this.ReleaseUnManagedResources();
-            }
+            this.ReleaseUnManagedResources();
         }
         public void Dispose()
         {
@@ -121,27 +112,13 @@ namespace JalmeTia
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            try
             {
-                try
-                {
-                    this.ReleaseUnManagedResources();
-                }
-                finally
-                {
-                    base.Dispose(disposing);
-                }
+                this.ReleaseUnManagedResources();
             }
-            else
+            finally
             {
-                try
-                {
-                    this.ReleaseUnManagedResources();
-                }
-                finally
-                {
-                    base.Dispose(disposing);
-                }
+                base.Dispose(disposing);
             }
         }
     }

@@ -37,15 +37,7 @@ namespace JalmeTia
 
         protected virtual void Dispose(bool disposing)
         {
-            // Both branches release the same way.
-            if (disposing)
-            {
-                this.ReleaseUnManagedResources();
-            }
-            else
-            {
-                this.ReleaseUnManagedResources();
-            }
+            this.ReleaseUnManagedResources();
         }
         public void Dispose()
         {
@@ -102,14 +94,7 @@ namespace JalmeTia
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                this.ReleaseUnManagedResources();
-            }
-            else
-            {
-                this.ReleaseUnManagedResources();
-            }
+            this.ReleaseUnManagedResources();
         }
         public void Dispose()
         {
@@ -207,14 +192,7 @@ namespace JalmeTia
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                this.ReleaseUnManagedResources();
-            }
-            else
-            {
-                this.ReleaseUnManagedResources();
-            }
+            this.ReleaseUnManagedResources();
         }
         /// <summary>
         /// Releases the native header, then tells the garbage collector that no finalization is

@@ -125,10 +125,7 @@ public partial class Blob:IDisposable
         if(disposing){
             _Dispose();
         }else{
-            try{
-                _Delete_this();
-            }finally{
-            }
+            _Delete_this();
         }
     }
      
@@ -177,10 +174,7 @@ public partial class Blob:IDisposable
                    if(disposing){
                        _Dispose();
                    }else{
-                       try{
-                           _Delete_this();
-                       }finally{
-                       }
+                       _Delete_this();
                    }
                }
                
@@ -267,10 +261,7 @@ public partial class Blob:IDisposable
                    if(disposing){
                        _Cleanup();
                    }else{
-                       try{
-                           _Delete_this();
-                       }finally{
-                       }
+                       _Delete_this();
                    }
                }
                
@@ -430,10 +421,7 @@ public partial class Blob:IDisposable
                     if(disposing){
                         _Dispose();
                     }else{
-                        try{
-                            _Delete_this();
-                        }finally{
-                        }
+                        _Delete_this();
                     }
                 }
              

@@ -77,10 +77,7 @@ namespace msclr
                 if(disposing){
                     _Release();
                 }else{
-                    try{
-                        _Uninitialize();
-                    }finally{
-                    }
+                    _Uninitialize();
                 }
             }
              
@@ -123,14 +120,7 @@ namespace msclr
              
             protected virtual void Dispose(bool disposing)
             {
-                if(disposing){
-                    _Release();
-                }else{
-                    try{
-                        _Release();
-                    }finally{
-                    }
-                }
+                _Release();
             }
              
             public void Dispose()
