@@ -86,9 +86,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    sbyte so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    sbyte item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -156,7 +156,7 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    *((byte*)p) = x;
+                    *p = x;
                     pos = new IntPtr(p + 1);
                 }
             }
@@ -182,9 +182,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    byte so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    byte item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -193,7 +193,7 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    x = *(byte*)p;
+                    x = *p;
                     pos = new IntPtr(p + 1);
                 }
             }
@@ -278,9 +278,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    Int16 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    Int16 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -374,9 +374,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    UInt16 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    UInt16 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -470,9 +470,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    Int32 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    Int32 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -566,9 +566,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    UInt32 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    UInt32 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -577,7 +577,7 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    x = (UInt32)(*(Int32*)p);
+                    x = *(UInt32*)p;
                     pos = new IntPtr(p + 4);
                 }
             }
@@ -662,9 +662,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    Int64 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    Int64 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -732,7 +732,7 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    *((Int64*)p) = (Int64)x;
+                    *((UInt64*)p) = x;
                     pos = new IntPtr(p + 8);
                 }
             }
@@ -758,9 +758,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    UInt64 so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    UInt64 item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -769,7 +769,7 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    x = (UInt64)(*(Int64*)p);
+                    x = *(UInt64*)p;
                     pos = new IntPtr(p + 8);
                 }
             }
@@ -827,9 +827,8 @@ namespace JalmeTia
             {
                 unsafe
                 {
-                    int aa = x == false ? 0 : 1;
                     byte* p = (byte*) pos;
-                    *((sbyte*)p) = (sbyte)aa;
+                    *p = (byte)(x ? 1 : 0);
                     pos = new IntPtr(p + 1);
                 }
             }
@@ -855,9 +854,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    bool so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    bool item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -951,9 +950,9 @@ namespace JalmeTia
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    double so;
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    double item;
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -990,7 +989,7 @@ namespace JalmeTia
 
             public static UInt32 Size(List<string> type)
             {
-                uint size = (UInt32)(0 + 4);
+                uint size = 4;
 
                 for (int ii = 0; ii < type.Count; ++ii)
                     size += Size(type[ii]);
@@ -1127,7 +1126,7 @@ namespace JalmeTia
 
             public static UInt32 Size(List<string> type)
             {
-                uint size = (UInt32)(0 + 4);
+                uint size = 4;
 
                 for (int ii = 0; ii < type.Count; ++ii)
                     size += Size(type[ii]);
@@ -1260,7 +1259,7 @@ namespace JalmeTia
 
             public static UInt32 Size(List<Blob> type)
             {
-				uint size = (UInt32)4;
+				uint size = 4;
 				for (int ii = 0; ii < type.Count; ++ii)
                     size += type[ii].GetSize() + 4;
 				return size;
@@ -1304,8 +1303,7 @@ namespace JalmeTia
                     *((UInt32*)p) = cb;
                     p += 4;
 
-                    IntPtr tmpPos = new IntPtr(p);
-                    x.CopyTo(tmpPos, cb);
+                    x.CopyTo(new IntPtr(p), cb);
 
 				    pos = new IntPtr(p + cb);
                 }
@@ -1326,15 +1324,15 @@ namespace JalmeTia
             public static void Demarshal(ref IntPtr pos, out List<Blob> x)
             {
                 uint len;
-                Blob so = null;
+                Blob item = null;
                 Marshalling.UIntMarshaller.Demarshal(ref pos, out len);
 
                 x = new List<Blob>((int)len);
 
                 for (uint ii = 0; ii < len; ++ii)
                 {
-                    Demarshal(ref pos, out so);
-                    x.Add(so);
+                    Demarshal(ref pos, out item);
+                    x.Add(item);
                 }
             }
 
@@ -1343,11 +1341,10 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    UInt32 cb = (UInt32)(*((Int32*)p));
+                    UInt32 cb = *(UInt32*)p;
                     x = new Blob(cb);
                     p += 4;
-                    IntPtr tmpPos = new IntPtr(p);
-                    x.FillFrom(tmpPos, cb);
+                    x.FillFrom(new IntPtr(p), cb);
 				    pos = new IntPtr(p + cb);
                 }
             }
@@ -1366,16 +1363,13 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    x.Tag = (UInt32)(*(Int32*)(p + 0));
-                    x.Size = (UInt32)(*(Int32*)(p + 4));
-                    x.ObjectId = (UInt32)(*(Int32*)(p + 8));
-                    {
-                        byte[] tmp = new byte[16];
-                        IntPtr tmpPos = new IntPtr(p + 12);
-                        Marshal.Copy(tmpPos, tmp, 0, 16);
-                        x.ObjectUuid = tmp;
-                    }
-                    x.MethodId = (UInt32)(*(Int32*)(p + 28));
+                    x.Tag = *(UInt32*)(p + 0);
+                    x.Size = *(UInt32*)(p + 4);
+                    x.ObjectId = *(UInt32*)(p + 8);
+                    byte[] uuid = new byte[16];
+                    Marshal.Copy(new IntPtr(p + 12), uuid, 0, 16);
+                    x.ObjectUuid = uuid;
+                    x.MethodId = *(UInt32*)(p + 28);
                     pos = new IntPtr(p + 32);
                 }
             }
@@ -1393,9 +1387,9 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    *(Int32*)(p + 0) = (Int32)x.Tag;
-                    *(Int32*)(p + 4) = (Int32)x.Size;
-                    *(Int32*)(p + 8) = (Int32)x.ReturnCode;
+                    *(UInt32*)(p + 0) = x.Tag;
+                    *(UInt32*)(p + 4) = x.Size;
+                    *(Int32*)(p + 8) = x.ReturnCode;
                     pos = new IntPtr(p + 12);
                 }
             }
@@ -1406,9 +1400,9 @@ namespace JalmeTia
                 unsafe
                 {
                     byte* p = (byte*) pos;
-                    x.Tag = (UInt32)(*(Int32*)(p + 0));
-                    x.Size = (UInt32)(*(Int32*)(p + 4));
-                    x.ReturnCode = (Int32)(*(Int32*)(p + 8));
+                    x.Tag = *(UInt32*)(p + 0);
+                    x.Size = *(UInt32*)(p + 4);
+                    x.ReturnCode = *(Int32*)(p + 8);
                     pos = new IntPtr(p + 12);
                 }
             }
