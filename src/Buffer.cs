@@ -33,8 +33,7 @@ namespace JalmeTia
         /// </summary>
         unsafe public IntPtr Ptr()
         {
-            IntPtr temp = new IntPtr(mBufferNativePtr->ptr);
-            return temp;
+            return new IntPtr(mBufferNativePtr->ptr);
         }
 
         unsafe public void SetSize(uint size)
@@ -76,11 +75,10 @@ namespace JalmeTia
         {
             if (mBufferCreated)
             {
-                TorlaRel.Buffer* thisObject = mBufferNativePtr;
                 if (mBufferNativePtr != null)
                 {
-                    TorlaRel.Module1.Buffer_destroy(thisObject);
-                    TorlaRel.Module1.delete(thisObject);
+                    TorlaRel.Module1.Buffer_destroy(mBufferNativePtr);
+                    TorlaRel.Module1.delete(mBufferNativePtr);
                 }
                 mBufferNativePtr = null;
             }

@@ -37,8 +37,7 @@ namespace JalmeTia
             get
             {
                 byte[] uuid = new byte[16];
-                IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rq_objectUuid);
-                Marshal.Copy(destPtr, uuid, 0, 16);
+                Marshal.Copy(new IntPtr(&mMsgHeaderPtr->rq_objectUuid), uuid, 0, 16);
                 return uuid;
             }
             set

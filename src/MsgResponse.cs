@@ -147,8 +147,7 @@ namespace JalmeTia
             get
             {
                 byte[] uuid = new byte[16];
-                IntPtr destPtr = new IntPtr(&mMsgHeaderPtr->rep_objectUuid);
-                Marshal.Copy(destPtr, uuid, 0, 16);
+                Marshal.Copy(new IntPtr(&mMsgHeaderPtr->rep_objectUuid), uuid, 0, 16);
                 return uuid;
             }
         }

@@ -58,28 +58,24 @@ public partial class Blob:IDisposable
     /// </summary>
     public unsafe System.UInt32 GetSize()
     {
-        var mThis = mBlobNativePtr;
-        if(mThis != null)
-            return (uint)mThis->DataSize;
+        if(mBlobNativePtr != null)
+            return mBlobNativePtr->DataSize;
         else
             return (uint)((byte[])mExternalBufferHandle.Target).Length;
     }
      
     public unsafe System.UInt32 GetCapacity()
     {
-        var mThis = mBlobNativePtr;
-        if(mThis != null)
-            return (uint)mThis->DataCapacity;
+        if(mBlobNativePtr != null)
+            return mBlobNativePtr->DataCapacity;
         else
             return (uint)((byte[])mExternalBufferHandle.Target).Length;
     }
      
     public unsafe System.IntPtr Peek()
     {
-        var mThis = mBlobNativePtr;
-        if(mThis != null){
-            System.IntPtr ptr = new IntPtr(mThis->DataPtr);
-            return ptr;
+        if(mBlobNativePtr != null){
+            return new IntPtr(mBlobNativePtr->DataPtr);
         }else{
             return mExternalBufferHandle.AddrOfPinnedObject();
         }
@@ -95,10 +91,9 @@ public partial class Blob:IDisposable
         {
             result = new byte[(int)GetSize()];
             // The result array is pinned only for the copy and released right after it.
-            System.Runtime.InteropServices.GCHandle buffer = GCHandle.Alloc(result, System.Runtime.InteropServices.GCHandleType.Pinned);
-            var bufPtr = buffer.AddrOfPinnedObject();
-            CopyTo(bufPtr, GetSize());
-            buffer.Free();
+            System.Runtime.InteropServices.GCHandle handle = GCHandle.Alloc(result, System.Runtime.InteropServices.GCHandleType.Pinned);
+            CopyTo(handle.AddrOfPinnedObject(), GetSize());
+            handle.Free();
         }else{
             result = (byte[]) mExternalBufferHandle.Target;
         }
@@ -107,16 +102,14 @@ public partial class Blob:IDisposable
      
     private unsafe void _Delete_this()
     {
-        VectorLightRPC2.Blob* mThis = mBlobNativePtr;
-
         // The null check and the reset below make repeated calls, and calls on array-backed blobs,
         // do nothing.
-        if(mThis != null)
+        if(mBlobNativePtr != null)
         {
             // _Destroy must run while the native object is still intact, so it comes before
             // Module1.delete.
-            mThis->_Destroy();
-            Module1.delete((void*)mThis);
+            mBlobNativePtr->_Destroy();
+            Module1.delete(mBlobNativePtr);
         }
         mBlobNativePtr = null;
     }
@@ -226,7 +219,7 @@ public partial class Blob:IDisposable
                    finally
                    {
                        if (!bDeleteOnException)
-                           Module1.delete((void*)ptr);
+                           Module1.delete(ptr);
 
                    }
                    mObjectAdapterNativePtr = result;
@@ -245,8 +238,7 @@ public partial class Blob:IDisposable
 
                    get
                    {
-                       IntPtr ptr = new IntPtr(mObjectAdapterNativePtr);
-                       return ptr;
+                       return new IntPtr(mObjectAdapterNativePtr);
                    }
                }
                
@@ -323,10 +315,9 @@ public partial class Blob:IDisposable
                    }
                    get
                    {
-                       byte * bytePointer = mLookupInfoNativePtr->Name.cstr ;
                        // Reads bytes up to the terminating zero. A null pointer gives an empty
                        // string.
-                       return new String((sbyte*)bytePointer);
+                       return new String((sbyte*)mLookupInfoNativePtr->Name.cstr);
                    }
                }
                 
@@ -342,8 +333,7 @@ public partial class Blob:IDisposable
                    }
                    get
                    {
-                       byte * bytePointer = mLookupInfoNativePtr->Type.cstr ;
-                       return new String((sbyte*)bytePointer);
+                       return new String((sbyte*)mLookupInfoNativePtr->Type.cstr);
                    }
                }
 
@@ -404,14 +394,13 @@ public partial class Blob:IDisposable
                {
                     get
                     {
-                        IntPtr ptr = new IntPtr(mLookupInfoNativePtr);
-                        return ptr;
+                        return new IntPtr(mLookupInfoNativePtr);
                     }
                }
 
                 private unsafe void _Delete_this()
                 {
-                    Module1.delete((void*)mLookupInfoNativePtr);
+                    Module1.delete(mLookupInfoNativePtr);
                     // Clearing the pointer makes NativePtr return IntPtr.Zero after disposal.
                     mLookupInfoNativePtr = null;
                 }

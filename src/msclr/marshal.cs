@@ -65,12 +65,12 @@ namespace msclr
 
             unsafe private void _Uninitialize()
             {
-                Module1.kl((void*)_ptr);
+                Module1.kl(_ptr);
             }
 
             unsafe private void _Release()
             {
-                Module1.kl((void*)_ptr);
+                Module1.kl(_ptr);
             }
             protected virtual void Dispose(bool disposing)
             {
@@ -99,8 +99,7 @@ namespace msclr
             /// </summary>
             unsafe public UnicodeStringMarshaler(char** _to_object, string _from_object)
             {
-                IntPtr _iptr = Marshal.StringToHGlobalUni(_from_object);
-                this._ip = _iptr;
+                _ip = Marshal.StringToHGlobalUni(_from_object);
                 *_to_object = (char*)_ip;
             }
             private void _Uninitialize()
